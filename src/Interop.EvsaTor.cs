@@ -178,6 +178,33 @@ namespace EvsaTor
             Cleanup();
             GC.SuppressFinalize(this);
         }
+
+        private void Cleanup()
+        {
+            Monitor.Enter(this);
+            try
+            {
+                if (m_ConnectionPoint != null)
+                {
+                    int count = m_aEventSinkHelpers.Count;
+                    for (int i = 0; i < count; i++)
+                    {
+                        _IFingerPrintEvents_SinkHelper sinkHelper = (_IFingerPrintEvents_SinkHelper)m_aEventSinkHelpers[i];
+                        m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                    }
+                    Marshal.ReleaseComObject(m_ConnectionPoint);
+                    m_ConnectionPoint = null;
+                    m_aEventSinkHelpers = null;
+                }
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                Monitor.Exit(this);
+            }
+        }
     }
 
     [Guid("45309B2E-1E6D-4110-961F-8663D1227DE6")]
@@ -227,6 +254,9 @@ namespace EvsaTor
         [MethodImpl(MethodImplOptions.InternalCall), DispId(1)]
         public virtual extern bool Open();
 
+        // Events
+        public virtual extern event _IFingerPrintEvents_CaptureFingerOverEventHandler CaptureFingerOver;
+        public virtual extern event _IFingerPrintEvents_CaptureFingerStartEventHandler CaptureFingerStart;
     }
 
     [ComImport, TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FDispatchable), Guid("B874FD14-4591-47E9-BB60-041E11B3FD19")]
@@ -253,6 +283,11 @@ namespace EvsaTor
         bool Open();
 
     }
+    [ComImport, Guid("B874FD14-4591-47E9-BB60-041E11B3FD19"), CoClass(typeof(FingerPrintClass))]
+    public interface FingerPrint : IFingerPrint, _IFingerPrintEvents_Event
+    {
+    }
+
     public enum _ERRORNO
     {
         Err_CaptureStarted = 20,
@@ -278,6 +313,13 @@ namespace EvsaTor
         void CaptureFingerOver([In] int nError);
         [MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.InternalCall), DispId(2)]
         void CaptureFingerStart([In] int nError);
+    }
+
+    [ComEventInterface(typeof(_IFingerPrintEvents), typeof(_IFingerPrintEvents_EventProvider))]
+    public interface _IFingerPrintEvents_Event
+    {
+        event _IFingerPrintEvents_CaptureFingerOverEventHandler CaptureFingerOver;
+        event _IFingerPrintEvents_CaptureFingerStartEventHandler CaptureFingerStart;
     }
 
     public enum _MATCHMODE
