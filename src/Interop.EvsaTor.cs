@@ -49,10 +49,8 @@ namespace EvsaTor
         private ComTypes.IConnectionPoint m_ConnectionPoint;
         private void Init()
         {
-            ComTypes.IConnectionPoint connectionPoint;
-            Guid eventsGuid = new Guid(new byte[] { 89, 210, 242, 58, 91, 195, 32, 70, 144, 16, 45, 237, 132, 177, 14, 115 });
-            m_ConnectionPointContainer.FindConnectionPoint(ref eventsGuid, out connectionPoint);
-            m_ConnectionPoint = (ComTypes.IConnectionPoint)connectionPoint;
+            Guid eventsGuid = typeof(_IFingerPrintEvents).GUID;
+            m_ConnectionPointContainer.FindConnectionPoint(ref eventsGuid, out m_ConnectionPoint);
             m_aEventSinkHelpers = new ArrayList();
         }
 
