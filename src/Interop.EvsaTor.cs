@@ -66,9 +66,7 @@ namespace EvsaTor
                         Init();
                     }
                     _IFingerPrintEvents_SinkHelper sinkHelper = new _IFingerPrintEvents_SinkHelper();
-                    int cookie;
-                    m_ConnectionPoint.Advise(sinkHelper, out cookie);
-                    sinkHelper.m_dwCookie = cookie;
+                    m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
                     sinkHelper.m_CaptureFingerOverDelegate = value;
                     m_aEventSinkHelpers.Add(sinkHelper);
                 }
@@ -122,9 +120,7 @@ namespace EvsaTor
                         Init();
                     }
                     _IFingerPrintEvents_SinkHelper sinkHelper = new _IFingerPrintEvents_SinkHelper();
-                    int cookie;
-                    m_ConnectionPoint.Advise(sinkHelper, out cookie);
-                    sinkHelper.m_dwCookie = cookie;
+                    m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
                     sinkHelper.m_CaptureFingerStartDelegate = value;
                     m_aEventSinkHelpers.Add(sinkHelper);
                 }
