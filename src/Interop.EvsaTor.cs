@@ -21,7 +21,6 @@ namespace EvsaTor
             if (m_CaptureFingerOverDelegate != null)
             {
                 m_CaptureFingerOverDelegate(nError);
-                return;
             }
         }
 
@@ -30,7 +29,6 @@ namespace EvsaTor
             if (m_CaptureFingerStartDelegate != null)
             {
                 m_CaptureFingerStartDelegate(nError);
-                return;
             }
         }
 
@@ -74,7 +72,6 @@ namespace EvsaTor
                 {
                     Monitor.Exit(this);
                 }
-                return;
             }
             remove
             {
@@ -87,7 +84,7 @@ namespace EvsaTor
                         for (int i = 0; i < count; i++)
                         {
                             _IFingerPrintEvents_SinkHelper sinkHelper = (_IFingerPrintEvents_SinkHelper)m_aEventSinkHelpers[i];
-                            if (sinkHelper.m_CaptureFingerOverDelegate != null && sinkHelper.m_CaptureFingerOverDelegate.Equals(value) == true)
+                            if (sinkHelper.m_CaptureFingerOverDelegate != null && sinkHelper.m_CaptureFingerOverDelegate.Equals(value))
                             {
                                 m_aEventSinkHelpers.RemoveAt(i);
                                 m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
@@ -104,7 +101,6 @@ namespace EvsaTor
                 {
                     Monitor.Exit(this);
                 }
-                return;
             }
         }
 
@@ -128,7 +124,6 @@ namespace EvsaTor
                 {
                     Monitor.Exit(this);
                 }
-                return;
             }
             remove
             {
@@ -141,7 +136,7 @@ namespace EvsaTor
                         for (int i = 0; i < count; i++)
                         {
                             _IFingerPrintEvents_SinkHelper sinkHelper = (_IFingerPrintEvents_SinkHelper)m_aEventSinkHelpers[i];
-                            if (sinkHelper.m_CaptureFingerStartDelegate != null && sinkHelper.m_CaptureFingerStartDelegate.Equals(value) == true)
+                            if (sinkHelper.m_CaptureFingerStartDelegate != null && sinkHelper.m_CaptureFingerStartDelegate.Equals(value))
                             {
                                 m_aEventSinkHelpers.RemoveAt(i);
                                 m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
@@ -158,7 +153,6 @@ namespace EvsaTor
                 {
                     Monitor.Exit(this);
                 }
-                return;
             }
         }
 
