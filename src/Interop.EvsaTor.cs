@@ -40,7 +40,7 @@ namespace EvsaTor
         }
     }
 
-    internal sealed partial class _IFingerPrintEvents_EventProvider : _IFingerPrintEvents_Event, IDisposable
+    internal sealed class _IFingerPrintEvents_EventProvider : _IFingerPrintEvents_Event, IDisposable
     {
         private ComTypes.IConnectionPointContainer m_ConnectionPointContainer;
         private ArrayList m_aEventSinkHelpers;
