@@ -224,7 +224,7 @@ namespace EvsaTor
     {
         // Methods
         [MethodImpl(MethodImplOptions.InternalCall), DispId(3)]
-        public virtual extern bool CaptureFinger([In] short nMaxWaitTime, [In] int mMinWaitTime);
+        public virtual extern bool CaptureFinger([In] short nMaxWaitTime, [In] int nMinWaitTime);
         [MethodImpl(MethodImplOptions.InternalCall), DispId(4)]
         public virtual extern void CancelCapture();
         [MethodImpl(MethodImplOptions.InternalCall), DispId(2)]
@@ -252,7 +252,7 @@ namespace EvsaTor
     {
         // Methods
         [MethodImpl(MethodImplOptions.InternalCall), DispId(3)]
-        bool CaptureFinger([In] short nMaxWaitTime, [In] int mMinWaitTime);
+        bool CaptureFinger([In] short nMaxWaitTime, [In] int nMinWaitTime);
         [MethodImpl(MethodImplOptions.InternalCall), DispId(4)]
         void CancelCapture();
         [MethodImpl(MethodImplOptions.InternalCall), DispId(2)]

@@ -95,7 +95,7 @@ namespace EvsaTor.Stubs
             finger = template;
         }
 
-        public bool CaptureFinger(short nMaxWaitTime, int mMinWaitTime)
+        public bool CaptureFinger(short nMaxWaitTime, int nMinWaitTime)
         {
             if (!opened)
             {
